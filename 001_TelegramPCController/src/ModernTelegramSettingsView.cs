@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Telegram.Bot;
 using TelegramPCController.Models;
 
 namespace TelegramPCController
@@ -635,10 +636,10 @@ namespace TelegramPCController
             try
             {
                 Logger.LogInfo("Тестирование текущего токена Telegram API...");
-                Telegram.Bot.TelegramBotClient bot = new Telegram.Bot.TelegramBotClient(token);
+                Telegram.Bot.TelegramBotClient bot = TelegramBotService.CreateClient(token);
                 // ConfigureAwait(true) resumes on the UI thread, which the status label updates
                 // below require.
-                Telegram.Bot.Types.User me = await bot.GetMeAsync().ConfigureAwait(true);
+                Telegram.Bot.Types.User me = await bot.GetMe().ConfigureAwait(true);
                 if (me != null)
                 {
                     // The @username is preferred, and the first name is used when the bot has no

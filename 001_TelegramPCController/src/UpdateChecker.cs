@@ -33,7 +33,8 @@ namespace TelegramPCController
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("User-Agent", "TelegramPCController");
-                    string serverVersion = await client.DownloadStringTaskAsync(VersionCheckUrl);
+                    string checkUrl = ConfigManager.GetConfig().UpdateCheckUrl;
+                    string serverVersion = await client.DownloadStringTaskAsync(string.IsNullOrWhiteSpace(checkUrl) ? VersionCheckUrl : checkUrl);
 
                     var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
                     // Minor is padded to two digits, so version 1.5 becomes "1.05" and 2.12 stays

@@ -455,7 +455,7 @@ namespace TelegramPCController
         /// the Type is. KeySequence is tried only when Hotkey is empty. The URL branch needs Type
         /// URL and a Url. Any other command with a ProgramPath is launched as a program.
         /// </summary>
-        private void ExecuteCommandDirectly(Command command)
+        internal void ExecuteCommandDirectly(Command command)
         {
             try
             {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VoiceControlWidget
+{
+    public partial class App : Application
+    {
+    }
+}
