@@ -17,7 +17,7 @@ namespace TelegramPCController
         /// <summary>
         /// The file 002_VoiceControlWidget writes its commands to.
         /// </summary>
-        internal static string WidgetCommandFile => Path.Combine(
+        private static string WidgetCommandFile => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelegramBot", "voice_command.txt");
 
         public MainForm()
@@ -61,14 +61,14 @@ namespace TelegramPCController
             tabs.TabPages.Add(page);
         }
 
-        internal void ShowFromTray()
+        private void ShowFromTray()
         {
             Show();
             WindowState = FormWindowState.Normal;
             Activate();
         }
 
-        internal async Task RunStartupActionsAsync(Config config)
+        private async Task RunStartupActionsAsync(Config config)
         {
             if (startHidden) Hide();
             if (!string.IsNullOrWhiteSpace(config.BotToken) && !string.IsNullOrWhiteSpace(config.ChatId))
@@ -97,7 +97,7 @@ namespace TelegramPCController
         /// <summary>
         /// Reads and empties the widget's file, so one click runs one command.
         /// </summary>
-        internal void ReadWidgetCommand()
+        private void ReadWidgetCommand()
         {
             string command;
             try
@@ -126,7 +126,7 @@ namespace TelegramPCController
         /// <summary>
         /// One voice command: listens, maps the words to a command and runs it.
         /// </summary>
-        internal async Task RunWidgetVoiceCommandAsync(VoiceRecognitionService service)
+        private async Task RunWidgetVoiceCommandAsync(VoiceRecognitionService service)
         {
             Config config = ConfigManager.GetConfig();
             using (service)

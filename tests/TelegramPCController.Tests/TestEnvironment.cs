@@ -103,6 +103,14 @@ namespace TelegramPCController.Tests
             return wav;
         }
 
+        public static string MakeSilence()
+        {
+            string silence = Path.Combine(AppData, "silence.wav");
+            using (var writer = new NAudio.Wave.WaveFileWriter(silence, new NAudio.Wave.WaveFormat(16000, 16, 1)))
+                writer.Write(new byte[32000], 0, 32000);
+            return silence;
+        }
+
         private static void Run(string program, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardError = true }))

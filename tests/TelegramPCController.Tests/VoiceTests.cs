@@ -42,10 +42,7 @@ namespace TelegramPCController.Tests
             Assert.Equal("play music", Dictate());
 
             SaveConfig(c => c.VoiceTimeoutSeconds = 2);
-            string silence = Path.Combine(AppData, "silence.wav");
-            using (var writer = new NAudio.Wave.WaveFileWriter(silence, new NAudio.Wave.WaveFormat(16000, 16, 1)))
-                writer.Write(new byte[64000], 0, 64000);
-            UseMicrophone(silence);
+            UseMicrophone(MakeSilence());
             Assert.Equal("", Dictate());
         }
 
