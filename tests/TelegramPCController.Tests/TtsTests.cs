@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using TelegramPCController.Services;
@@ -63,13 +64,13 @@ namespace TelegramPCController.Tests
                 {
                     var chat = ChatWithAnswer(url, false);
                     Assert.False(File.Exists(speaker));
-                    int temporaryFiles = Directory.GetFiles(Path.GetTempPath(), "tts_*.wav").Length;
+                    string[] before = Directory.GetFiles(Path.GetTempPath(), "tts_*.wav");
 
                     Call(chat, "SpeakLastButton_Click", null, EventArgs.Empty);
                     WaitUntil(() => !Field<bool>(chat, "isSpeaking"));
                     using (var reader = new NAudio.Wave.WaveFileReader(speaker))
                         Assert.True(reader.TotalTime.TotalSeconds > 0.3);
-                    Assert.Equal(temporaryFiles, Directory.GetFiles(Path.GetTempPath(), "tts_*.wav").Length);
+                    Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "tts_*.wav").Except(before));
                 });
             }
         }
