@@ -9,7 +9,6 @@ namespace TelegramPCController
 {
     public class MainForm : Form
     {
-        private readonly bool startHidden;
         private NotifyIcon trayIcon;
         private FileSystemWatcher widgetWatcher;
         private VoiceRecognitionService widgetListen;
@@ -35,8 +34,7 @@ namespace TelegramPCController
             Controls.Add(tabs);
 
             Config config = ConfigManager.GetConfig();
-            startHidden = config.HideToTray;
-            if (startHidden)
+            if (config.HideToTray)
             {
                 var menu = new ContextMenuStrip();
                 menu.Items.Add("Показать", null, (s, e) => ShowFromTray());
@@ -70,7 +68,7 @@ namespace TelegramPCController
 
         private async Task RunStartupActionsAsync(Config config)
         {
-            if (startHidden) Hide();
+            if (config.HideToTray) Hide();
             if (!string.IsNullOrWhiteSpace(config.BotToken) && !string.IsNullOrWhiteSpace(config.ChatId))
                 TelegramBotService.Start();
             WatchWidgetFile();
