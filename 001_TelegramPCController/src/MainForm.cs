@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using TelegramPCController.Models;
@@ -12,6 +13,7 @@ namespace TelegramPCController
         private NotifyIcon trayIcon;
         private FileSystemWatcher widgetWatcher;
         private VoiceRecognitionService widgetListen;
+        private readonly object widgetLock = new object();
 
         /// <summary>
         /// The file 002_VoiceControlWidget writes its commands to.
@@ -97,27 +99,37 @@ namespace TelegramPCController
         /// </summary>
         private void ReadWidgetCommand()
         {
-            string command;
-            try
+            // One write raises Created and Changed on two threads; one at a time reads the file.
+            lock (widgetLock)
             {
-                command = File.ReadAllText(WidgetCommandFile).Trim();
-                if (command.Length == 0) return;
-                File.WriteAllText(WidgetCommandFile, string.Empty);
-            }
-            catch (IOException)
-            {
-                return;
-            }
+                string command = null;
+                for (int attempt = 0; command == null; attempt++)
+                {
+                    try
+                    {
+                        string text = File.ReadAllText(WidgetCommandFile).Trim();
+                        if (text.Length == 0) return;
+                        File.WriteAllText(WidgetCommandFile, string.Empty);
+                        command = text;
+                    }
+                    catch (IOException)
+                    {
+                        // The widget may still hold the file open while it writes.
+                        if (attempt == 10) return;
+                        Thread.Sleep(50);
+                    }
+                }
 
-            if (command == "/voice_exit")
-            {
-                widgetListen?.StopListening();
-            }
-            else if (command == "/voice_start" && widgetListen == null)
-            {
-                widgetListen = new VoiceRecognitionService();
-                VoiceRecognitionService service = widgetListen;
-                Task.Run(() => RunWidgetVoiceCommandAsync(service));
+                if (command == "/voice_exit")
+                {
+                    widgetListen?.StopListening();
+                }
+                else if (command == "/voice_start" && widgetListen == null)
+                {
+                    widgetListen = new VoiceRecognitionService();
+                    VoiceRecognitionService service = widgetListen;
+                    Task.Run(() => RunWidgetVoiceCommandAsync(service));
+                }
             }
         }
 

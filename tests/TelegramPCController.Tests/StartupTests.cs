@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
@@ -8,6 +9,15 @@ namespace TelegramPCController.Tests
 {
     public class StartupTests
     {
+        /// <summary>
+        /// Writes the widget's file from another process, as the widget does.
+        /// </summary>
+        private static void WidgetWrites(string file, string command)
+        {
+            using (Process writer = Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"printf {command} > '{file}'\"") { UseShellExecute = false }))
+                writer.WaitForExit();
+        }
+
         private static string Log() => File.Exists(Logger.LogFilePath) ? File.ReadAllText(Logger.LogFilePath) : "";
 
         /// <summary>
@@ -118,16 +128,16 @@ namespace TelegramPCController.Tests
             WithMainWindow(form =>
             {
                 WaitUntil(() => Field<FileSystemWatcher>(form, "widgetWatcher") != null);
-                File.WriteAllText(widgetFile, "/voice_start");
+                WidgetWrites(widgetFile, "/voice_start");
                 WaitUntil(() => File.Exists(notes));
                 WaitUntil(() => Field<VoiceRecognitionService>(form, "widgetListen") == null);
                 Assert.Equal("", File.ReadAllText(widgetFile));
                 Assert.Single(File.ReadAllLines(notes));
 
                 Environment.SetEnvironmentVariable("STANDIN_MIC_WAV", MakeSilence());
-                File.WriteAllText(widgetFile, "/voice_start");
+                WidgetWrites(widgetFile, "/voice_start");
                 WaitUntil(() => Field<VoiceRecognitionService>(form, "widgetListen")?.IsRecording == true);
-                File.WriteAllText(widgetFile, "/voice_exit");
+                WidgetWrites(widgetFile, "/voice_exit");
                 WaitUntil(() => Field<VoiceRecognitionService>(form, "widgetListen") == null, 10000);
             });
         }

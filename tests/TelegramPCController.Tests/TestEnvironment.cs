@@ -36,7 +36,12 @@ namespace TelegramPCController.Tests
             Environment.SetEnvironmentVariable("STANDIN_MIC_WAV", null);
             Environment.SetEnvironmentVariable("STANDIN_SPEAKER_WAV", null);
             TelegramBotService.Stop();
-            if (Directory.Exists(AppData)) Directory.Delete(AppData, true);
+            // A log line that a finished test's background work still writes can race the delete.
+            for (int attempt = 0; Directory.Exists(AppData); attempt++)
+            {
+                try { Directory.Delete(AppData, true); }
+                catch (IOException) when (attempt < 10) { Thread.Sleep(100); }
+            }
             Directory.CreateDirectory(AppData);
             Directory.CreateDirectory(Path.GetDirectoryName(PiperModel));
             File.WriteAllText(PiperModel, string.Empty);
@@ -97,9 +102,9 @@ namespace TelegramPCController.Tests
             string raw = Path.Combine(AppData, Guid.NewGuid().ToString("N") + ".raw.wav");
             string padded = raw.Replace(".raw.wav", ".pad.wav");
             string wav = raw.Replace(".raw.wav", ".wav");
-            Run("espeak-ng", $"-a 25 -v en-us+m3 -s 150 -w \"{raw}\" \"{text}\"");
+            Run("espeak-ng", $"-a 20 -v en-us+m3 -s 150 -w \"{raw}\" \"{text}\"");
             Run("sox", $"\"{raw}\" -r 16000 -c 1 -b 16 \"{padded}\" pad 0.5 {trailingSilence}");
-            Run("sox", $"-m \"{padded}\" \"|sox {padded} -p synth whitenoise vol 0.002\" -b 16 \"{wav}\"");
+            Run("sox", $"-R -m \"{padded}\" \"|sox -R {padded} -p synth whitenoise vol 0.0015\" -b 16 \"{wav}\"");
             return wav;
         }
 
