@@ -63,17 +63,18 @@ namespace TelegramPCController.Tests
         public static string WriteNotesCommand()
         {
             string notes = Path.Combine(AppData, "notes.txt");
-            var commands = new[]
+            WriteCommands(new Command
             {
-                new Command
-                {
-                    Name = "notes", Description = "write a note", Type = CommandType.Program, ProgramPath = "/bin/sh",
-                    Arguments = $"-c \"echo note >> '{notes}'\"", IsVoiceEnabled = true, VoiceTriggers = "music"
-                }
-            };
+                Name = "notes", Description = "write a note", Type = CommandType.Program, ProgramPath = "/bin/sh",
+                Arguments = $"-c \"echo note >> '{notes}'\"", IsVoiceEnabled = true, VoiceTriggers = "music"
+            });
+            return notes;
+        }
+
+        public static void WriteCommands(params Command[] commands)
+        {
             Directory.CreateDirectory(ConfigManager.AppDataFolder);
             File.WriteAllText(Path.Combine(ConfigManager.AppDataFolder, "commands.json"), JsonConvert.SerializeObject(commands));
-            return notes;
         }
 
         public static int FreePort()

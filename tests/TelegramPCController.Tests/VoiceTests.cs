@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 using TelegramPCController.Models;
 using Xunit;
 using static TelegramPCController.Tests.TestEnvironment;
@@ -13,12 +12,6 @@ namespace TelegramPCController.Tests
     public class VoiceTests
     {
         private static void UseMicrophone(string wav) => Environment.SetEnvironmentVariable("STANDIN_MIC_WAV", wav);
-
-        private static void WriteCommands(params Command[] commands)
-        {
-            Directory.CreateDirectory(ConfigManager.AppDataFolder);
-            File.WriteAllText(Path.Combine(ConfigManager.AppDataFolder, "commands.json"), JsonConvert.SerializeObject(commands));
-        }
 
         private static string Dictate()
         {
