@@ -416,9 +416,9 @@ namespace TelegramPCController
 
                     // Ждем окончания
                     int waitMs = 0;
-                    // Polls every 100 ms and gives up after 30 s (300 polls). Leaving the using
-                    // block then disposes the reader and the output device.
-                    while (outputDevice.PlaybackState == PlaybackState.Playing && waitMs < 30000)
+                    // Polls every 100 ms and gives up 30 s after the sound's own length. Leaving
+                    // the using block then disposes the reader and the output device.
+                    while (outputDevice.PlaybackState == PlaybackState.Playing && waitMs < reader.TotalTime.TotalMilliseconds + 30000)
                     {
                         System.Threading.Thread.Sleep(100);
                         waitMs += 100;
@@ -539,7 +539,7 @@ namespace TelegramPCController
                      p.CloseFigure(); g.DrawPath(micPen, p);
                 }
                 float arcR = size * 0.7f;
-                var arcRect = new RectangleF(cx - arcR, cy - size * 0.2f, arcR * 2, arcR * 2);
+                var arcRect = new RectangleF(cx - arcR, cy - size * 0.2f - arcR, arcR * 2, arcR * 2);
                 // Sweeping 0 to 180 degrees draws the lower half of the circle, the microphone
                 // holder. The stem starts at its lowest point, cy + 0.5·size.
                 g.DrawArc(micPen, arcRect, 0, 180);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -46,9 +47,10 @@ namespace TelegramPCController
                     result.CurrentVersion = currentVersionString;
 
                     // The reply is searched for this string rather than compared whole, so other
-                    // text around it is allowed; any reply without it, even an empty one, reports
-                    // an update.
-                    if (serverVersion.Contains(currentVersionString))
+                    // text around it is allowed, but not digits or a dot before it or digits
+                    // after it ("11.00" is not "1.00"); any reply without it, even an empty one,
+                    // reports an update.
+                    if (Regex.IsMatch(serverVersion, $@"(?<![\d.]){Regex.Escape(currentVersionString)}(?!\d)"))
                     {
                         result.HasUpdate = false;
                         result.Error = false;

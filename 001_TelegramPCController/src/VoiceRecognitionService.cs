@@ -115,6 +115,13 @@ namespace TelegramPCController
                 return;
             }
 
+            // A one-shot recording still holds the device; it is not taken over.
+            if (_waveIn != null)
+            {
+                Logger.LogWarning("Нельзя запустить постоянное прослушивание - активно обычное");
+                return;
+            }
+
             if (!IsInitialized)
             {
                 Logger.LogError("VOSK не инициализирован для постоянного прослушивания");
@@ -188,6 +195,7 @@ namespace TelegramPCController
         private void AlwaysListeningLoop(CancellationToken token)
         {
             VoskRecognizer alwaysRecognizer = null;
+            WaveInEvent ownWaveIn = null;
 
             try
             {
@@ -206,7 +214,7 @@ namespace TelegramPCController
                 // Настраиваем запись
                 _audioStream = new MemoryStream();
                 _waveFormat = new WaveFormat(16000, 1);
-                _waveIn = new WaveInEvent();
+                _waveIn = ownWaveIn = new WaveInEvent();
                 _waveIn.DeviceNumber = 0;
                 _waveIn.WaveFormat = _waveFormat;
                 // At 16 kHz mono 16-bit, 200 ms is 16000 × 2 × 0.2 = 6400 bytes per DataAvailable
@@ -269,12 +277,13 @@ namespace TelegramPCController
             finally
             {
                 // StopAlwaysListening may already have stopped and disposed the device. The
-                // null-conditionals and the empty catch make the second release harmless.
+                // null-conditionals and the empty catch make the second release harmless. Only
+                // this loop's own device is released; a session started since then keeps its own.
                 try
                 {
-                    _waveIn?.StopRecording();
-                    _waveIn?.Dispose();
-                    _waveIn = null;
+                    ownWaveIn?.StopRecording();
+                    ownWaveIn?.Dispose();
+                    if (_waveIn == ownWaveIn) _waveIn = null;
                 }
                 catch { }
 
@@ -285,10 +294,13 @@ namespace TelegramPCController
                 catch { }
 
                 // The flags are also cleared on error, so a failed start leaves the service able
-                // to start again.
-                _isRecording = false;
-                _isAlwaysListening = false;
-                NotifyAudioLevel(0f);
+                // to start again. A session started since this loop was stopped owns them.
+                if (_alwaysListeningCts.Token == token)
+                {
+                    _isRecording = false;
+                    _isAlwaysListening = false;
+                    NotifyAudioLevel(0f);
+                }
 
                 Logger.LogInfo("Цикл постоянного прослушивания завершён");
             }
@@ -409,6 +421,7 @@ namespace TelegramPCController
                     {
                         var triggers = cmd.VoiceTriggers.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
                             .Select(t => t.Trim().ToLower())
+                            .Where(t => t.Length > 0)
                             .ToList();
 
                         // Both directions count. The trigger "браузер" matches "открой браузер",
@@ -572,6 +585,9 @@ namespace TelegramPCController
                     Logger.LogError("VOSK не инициализирован");
                     return null;
                 }
+                // A listen still recording keeps its completion and cancel sources.
+                if (_waveIn != null)
+                    return null;
                 Logger.LogInfo($"Начинаю слушать команду ({timeoutSeconds} сек)...");
                 _recognitionTaskSource = new TaskCompletionSource<string>();
                 _cancellationTokenSource = new CancellationTokenSource();
@@ -946,14 +962,14 @@ namespace TelegramPCController
 
         #region Парсинг команд
 
-        public string ParseVoiceCommand(string recognizedText, List<Command> commands) => ParseCommand(recognizedText);
+        public string ParseVoiceCommand(string recognizedText, List<Command> commands) => ParseCommand(recognizedText, commands);
 
         /// <summary>
         /// Triggers are checked across all commands first, then names. The name check here runs
         /// only in one direction (the text contains the name), and there is no exact-name step.
         /// Returns the command name or null.
         /// </summary>
-        public string ParseCommand(string recognizedText)
+        public string ParseCommand(string recognizedText, List<Command> commands = null)
         {
             try
             {
@@ -961,7 +977,7 @@ namespace TelegramPCController
                     return null;
 
                 string text = recognizedText.ToLower().Trim();
-                var availableCommands = CommandManager.GetCommands().Where(c => c.IsEnabled).ToList();
+                var availableCommands = (commands ?? CommandManager.GetCommands()).Where(c => c.IsEnabled).ToList();
                 if (availableCommands.Count == 0)
                     return null;
 
@@ -970,7 +986,7 @@ namespace TelegramPCController
                     if (cmd.IsVoiceEnabled && !string.IsNullOrEmpty(cmd.VoiceTriggers))
                     {
                         var triggers = cmd.VoiceTriggers.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
-                            .Select(t => t.Trim().ToLower()).ToList();
+                            .Select(t => t.Trim().ToLower()).Where(t => t.Length > 0).ToList();
                         foreach (var trigger in triggers)
                         {
                             if (text.Contains(trigger) || trigger.Contains(text))

@@ -18,7 +18,7 @@ namespace TelegramPCController.Tests
             return speaker;
         }
 
-        private static ModernAIChatView ChatWithAnswer(string url, bool autoSpeak)
+        private static ModernAIChatView ChatWithAnswer(string url, bool autoSpeak, string message = "привет")
         {
             SaveConfig(c =>
             {
@@ -30,9 +30,9 @@ namespace TelegramPCController.Tests
             var chat = new ModernAIChatView();
             Assert.EndsWith("| TTS: OK", Field<Label>(chat, "statusLabel").Text);
             Field<CheckBox>(chat, "autoSpeakCheckBox").Checked = autoSpeak;
-            Field<TextBox>(chat, "messageTextBox").Text = "привет";
+            Field<TextBox>(chat, "messageTextBox").Text = message;
             var sending = (Task)Call(chat, "SendMessageAsync");
-            WaitUntil(() => sending.IsCompleted);
+            WaitUntil(() => sending.IsCompleted, 60000);
             return chat;
         }
 
@@ -88,6 +88,11 @@ namespace TelegramPCController.Tests
                     Assert.False(File.Exists(speaker));
                     ChatWithAnswer(url, true);
                     Assert.True(File.Exists(speaker));
+
+                    // This answer speaks for about 35 s, and all of it is played.
+                    ChatWithAnswer(url, true, string.Join(" ", Enumerable.Repeat("one two three four five six seven eight nine ten", 12)));
+                    using (var reader = new NAudio.Wave.WaveFileReader(speaker))
+                        Assert.True(reader.TotalTime.TotalSeconds > 32);
                 });
             }
         }

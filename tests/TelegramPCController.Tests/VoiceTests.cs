@@ -51,7 +51,13 @@ namespace TelegramPCController.Tests
                 Task listening = service.StartAlwaysListeningAsync("Computer");
                 WaitUntil(() => File.Exists(notes));
                 service.StopAlwaysListening();
-                await listening;
+
+                // Started again at once, the new session outlives the old loop's last poll.
+                Task again = service.StartAlwaysListeningAsync("Computer");
+                System.Threading.Thread.Sleep(500);
+                Assert.True(service.IsAlwaysListening);
+                service.StopAlwaysListening();
+                await Task.WhenAll(listening, again);
                 Assert.False(service.IsAlwaysListening);
             }
         }
@@ -88,7 +94,7 @@ namespace TelegramPCController.Tests
             Reset();
             WriteCommands(
                 new Command { Name = "player" },
-                new Command { Name = "notes", IsVoiceEnabled = true, VoiceTriggers = "write it down; music" },
+                new Command { Name = "notes", IsVoiceEnabled = true, VoiceTriggers = "write it down; music; " },
                 new Command { Name = "radio", IsEnabled = false });
             var service = new VoiceRecognitionService();
 
@@ -103,6 +109,7 @@ namespace TelegramPCController.Tests
         {
             Reset();
             WriteCommands(
+                new Command { Name = "radio", IsVoiceEnabled = true, VoiceTriggers = "radio, " },
                 new Command { Name = "notes", IsVoiceEnabled = true, VoiceTriggers = "music" },
                 new Command { Name = "music" });
             var service = new VoiceRecognitionService();
